@@ -46,15 +46,15 @@ internal class EquipmentConstraintClientMapper
     private double GetConstraintValue(SpecializedRepositories.EquipmentConstraint equipmentConstraint)
     {
         var valveClosedConstraintValue = equipmentConstraint.Value!.Value;
-        if (equipmentConstraint.ConstraintType == ConstraintType.ValveOpen)
+        if (equipmentConstraint.ConstraintType == ConstraintType.Valve_Open)
         {
             valveClosedConstraintValue = Consts.ValveOpenedConstraintValue;
         }
-        if (equipmentConstraint.ConstraintType == ConstraintType.ValveClosed)
+        if (equipmentConstraint.ConstraintType == ConstraintType.Valve_Close)
         {
             valveClosedConstraintValue = Consts.ValveClosedConstraintValue;
         }
-        if(equipmentConstraint.ConstraintType == ConstraintType.PumpStopped)
+        if(equipmentConstraint.ConstraintType == ConstraintType.Pump_Stopped)
         {
             valveClosedConstraintValue = Consts.ValveClosedConstraintValue;
         }
@@ -62,18 +62,18 @@ internal class EquipmentConstraintClientMapper
         return valveClosedConstraintValue;
     }
 
-    private string ToLocalizedString(ConstraintType constraintType)
+    internal string ToLocalizedString(ConstraintType constraintType)
     {
         return constraintType switch
         {
-            ConstraintType.ValveClosed => EquipmentConstraintResources.ConstraintType_Valve_Close,
-            ConstraintType.ValveOpen => EquipmentConstraintResources.ConstraintType_Valve_Open,
-            ConstraintType.ValveFixedPosition => EquipmentConstraintResources.ConstraintType_Valve_Fixed_Position,
-            ConstraintType.ValveFlowRegulation => EquipmentConstraintResources.ConstraintType_Valve_Flow_Regulation,
-            ConstraintType.ValveUpstreamLevelRegulation => EquipmentConstraintResources.ConstraintType_Valve_Upstream_Level_Regulation,
-            ConstraintType.ValveDownstreamLevelRegulation => EquipmentConstraintResources.ConstraintType_Valve_Downstream_Level_Regulation,
-            ConstraintType.PumpStopped => EquipmentConstraintResources.ConstraintType_Pump_Stopped,
-            ConstraintType.PumpFlowRegulation => EquipmentConstraintResources.ConstraintType_Pump_Flow_Regulation,
+            ConstraintType.Valve_Close => EquipmentConstraintResources.ConstraintType_Valve_Close,
+            ConstraintType.Valve_Open => EquipmentConstraintResources.ConstraintType_Valve_Open,
+            ConstraintType.Valve_Fixed_Position => EquipmentConstraintResources.ConstraintType_Valve_Fixed_Position,
+            ConstraintType.Valve_Flow_Regulation => EquipmentConstraintResources.ConstraintType_Valve_Flow_Regulation,
+            ConstraintType.Valve_Upstream_Level_Regulation => EquipmentConstraintResources.ConstraintType_Valve_Upstream_Level_Regulation,
+            ConstraintType.Valve_Downstream_Level_Regulation => EquipmentConstraintResources.ConstraintType_Valve_Downstream_Level_Regulation,
+            ConstraintType.Pump_Stopped => EquipmentConstraintResources.ConstraintType_Pump_Stopped,
+            ConstraintType.Pump_Flow_Regulation => EquipmentConstraintResources.ConstraintType_Pump_Flow_Regulation,
             _ => throw new ArgumentOutOfRangeException(nameof(constraintType), StringHelper.FormatCurrentCulture(EquipmentConstraintResources.ConstraintType_Error, constraintType))
         };
     }

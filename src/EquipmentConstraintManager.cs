@@ -119,7 +119,9 @@ namespace FendaVia.Influx.EquipmentConstraint
                 }
             }
 
-            return equipmentConstraints;
+            // A non-empty list of constraint types keeps only the constraints of those types.
+            return equipmentConstraints.Where(c => query.ConstraintTypes is not { Count: > 0 } || query.ConstraintTypes.Contains((int)c.ConstraintType))
+                                       .ToList();
         }
 
         /// <summary>
