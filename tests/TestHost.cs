@@ -62,9 +62,18 @@ public class TestHost : IDisposable
         return this.App.Services.GetRequiredService<T>();
     }
 
-    public async Task<HttpResponseMessage> PostAsync(string path, object body)
+    public async Task<HttpResponseMessage> PostAsync(string path, object body, string? simulationId = null)
     {
-        return await this.Client.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
+        HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, path)
+            {
+                Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
+            };
+        if (simulationId != null)
+        {
+            request.Headers.Add("simulationId", simulationId);
+        }
+
+        return await this.Client.SendAsync(request);
     }
 
     public async Task<JToken> GetJsonAsync(string path)
