@@ -15,10 +15,7 @@ namespace Lordetro.Em2s.Application.BuildingBlocks.Modularity
     {
         public ModuleDependencyAttribute(Type dependency)
         {
-            this.Dependency = dependency;
         }
-
-        public Type Dependency { get; }
     }
 }
 

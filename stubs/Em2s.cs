@@ -125,13 +125,7 @@ namespace FendaVia.Em2s
     {
         public LocalizableDisplayNameAttribute(Type resourceType, string resourceName)
         {
-            this.ResourceType = resourceType;
-            this.ResourceName = resourceName;
         }
-
-        public Type ResourceType { get; }
-
-        public string ResourceName { get; }
     }
 
     /// <summary>A text read from a resource each time it is shown.</summary>

@@ -120,8 +120,6 @@ namespace FendaVia.Influx.Module
     {
         public int Id { get; set; }
 
-        public string? Name { get; set; }
-
         public InfluxSimulationType SimulationType { get; set; }
 
         public bool IsOnline { get; set; }

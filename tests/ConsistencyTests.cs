@@ -86,18 +86,20 @@ public class ConsistencyTests : IClassFixture<ShippedDataHost>
     [Fact]
     public void Tolerances_GlobalDefaultsAreAddedAndEntitySettingsReplaceThemWhenAsked()
     {
-        const string NoOverride = "{ \"type\": \"X\", \"overrideGlobalSettings\": false, \"flowToleranceThreshold\": 20, \"positionToleranceThreshold\": 0.5 }";
-        const string Override = "{ \"type\": \"X\", \"overrideGlobalSettings\": true, \"flowToleranceThreshold\": 20, \"positionToleranceThreshold\": 0.5 }";
+        const string NoOverride = "\"overrideGlobalSettings\": false, \"flowToleranceThreshold\": 20, \"positionToleranceThreshold\": 0.5";
+        const string Override = "\"overrideGlobalSettings\": true, \"flowToleranceThreshold\": 20, \"positionToleranceThreshold\": 0.5";
+        const string Position = "\"gatePositionTimeSeries\": { \"points\": [ { \"time\": \"2026-12-14T11:00:00Z\", \"value\": 0.8 } ] }";
+        const string Flow = "\"flowTimeSeries\": { \"points\": [ { \"time\": \"2026-12-14T11:00:00Z\", \"value\": 110 } ] }";
         string network = TestHost.WriteNetwork(data =>
             {
                 data["settings"] = JArray.Parse("[ { \"type\": \"PumpGroupEquipmentConstraintGlobalSettings\", \"flowToleranceThreshold\": 3 } ]");
                 data["entities"] = JArray.Parse(
                     $$"""
-                    [ { "type": "Gate", "id": "40000000-0000-0000-0000-000000000001", "settings": [ {{NoOverride.Replace("X", "GateEquipmentConstraintSettings")}} ] },
-                      { "type": "Gate", "id": "40000000-0000-0000-0000-000000000002", "settings": [ {{Override.Replace("X", "GateEquipmentConstraintSettings")}} ] },
-                      { "type": "PumpGroup", "id": "40000000-0000-0000-0000-000000000003", "settings": [ {{Override.Replace("X", "PumpGroupEquipmentConstraintSettings")}} ] },
-                      { "type": "PumpingStationOld", "id": "40000000-0000-0000-0000-000000000004", "settings": [ {{Override.Replace("X", "PumpingStationEquipmentConstraintSettings")}} ] },
-                      { "type": "PumpingStation", "id": "40000000-0000-0000-0000-000000000005", "settings": [ {{NoOverride.Replace("X", "PumpingStationEquipmentConstraintSettings")}} ] } ]
+                    [ { "type": "Gate", {{Position}}, "settings": [ { "type": "GateEquipmentConstraintSettings", {{NoOverride}} } ] },
+                      { "type": "Gate", {{Position}}, "settings": [ { "type": "GateEquipmentConstraintSettings", {{Override}} } ] },
+                      { "type": "PumpGroup", {{Flow}}, "settings": [ { "type": "PumpGroupEquipmentConstraintSettings", {{Override}} } ] },
+                      { "type": "PumpingStationOld", {{Flow}}, "settings": [ { "type": "PumpingStationEquipmentConstraintSettings", {{Override}} } ] },
+                      { "type": "PumpingStation", {{Flow}}, "settings": [ { "type": "PumpingStationEquipmentConstraintSettings", {{NoOverride}} } ] } ]
                     """);
             });
         using TestHost userHost = new TestHost($"--Network:DataFile={network}");
@@ -108,11 +110,12 @@ public class ConsistencyTests : IClassFixture<ShippedDataHost>
         GateEquipmentConstraintGlobalSettings gate = store.GetSingleton<GateEquipmentConstraintGlobalSettings>();
         Assert.Equal((0.001, 0.01, 0.01), (gate.FlowToleranceThreshold, gate.PositionToleranceThreshold, gate.LevelToleranceThreshold));
 
-        Assert.Equal(ConsistencyStatus.INCONSISTENT, StatusOf(userHost, store, 0, ConstraintType.Valve_Fixed_Position, 0.5, 0.8));
-        Assert.Equal(ConsistencyStatus.CONSISTENT, StatusOf(userHost, store, 1, ConstraintType.Valve_Fixed_Position, 0.5, 0.8));
-        Assert.Equal(ConsistencyStatus.CONSISTENT, StatusOf(userHost, store, 2, ConstraintType.Pump_Flow_Regulation, 100, 110));
-        Assert.Equal(ConsistencyStatus.CONSISTENT, StatusOf(userHost, store, 3, ConstraintType.Pump_Flow_Regulation, 100, 110));
-        Assert.Equal(ConsistencyStatus.INCONSISTENT, StatusOf(userHost, store, 4, ConstraintType.Pump_Flow_Regulation, 100, 110));
+        // Gates: position 0.5 read 0.8; pumps: flow 100 read 110.
+        Assert.Equal(
+            new[] { ConsistencyStatus.INCONSISTENT, ConsistencyStatus.CONSISTENT, ConsistencyStatus.CONSISTENT, ConsistencyStatus.CONSISTENT, ConsistencyStatus.INCONSISTENT },
+            store.Entities.Select(entity => entity is Gate
+                                                ? Evaluate(userHost, entity, ConstraintType.Valve_Fixed_Position, 0.5).ConsistencyStatus
+                                                : Evaluate(userHost, entity, ConstraintType.Pump_Flow_Regulation, 100).ConsistencyStatus));
     }
 
     [Fact]
@@ -146,28 +149,6 @@ public class ConsistencyTests : IClassFixture<ShippedDataHost>
                     "PumpGroupEquipmentConstraintSettings", "PumpingStationEquipmentConstraintSettings"
                 },
             warnings.Select(warning => warning.Split(' ')[2].TrimEnd(':')));
-    }
-
-    private static ConsistencyStatus StatusOf(TestHost host, IExecutionEntityStore store, int index, ConstraintType type, double value, double sensor)
-    {
-        EntityBase equipment = store.Entities.ElementAt(index);
-        switch (equipment)
-        {
-            case Gate gate:
-                gate.GatePositionTimeSeries = Series(sensor);
-                break;
-            case PumpGroup group:
-                group.FlowTimeSeries = Series(sensor);
-                break;
-            case PumpingStation station:
-                station.FlowTimeSeries = Series(sensor);
-                break;
-            case PumpingStationOld oldStation:
-                oldStation.FlowTimeSeries = Series(sensor);
-                break;
-        }
-
-        return Evaluate(host, equipment, type, value).ConsistencyStatus;
     }
 
     private static ScalarTimeSeries Series(double value)
