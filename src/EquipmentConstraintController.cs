@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using FendaVia.Em2s;
 using FendaVia.Influx.EquipmentConstraint.Client;
@@ -12,7 +11,6 @@ using System.Linq;
 namespace FendaVia.Influx.EquipmentConstraint;
 
 [Route("api/equipmentConstraints")]
-[AllowAnonymous]
 [NewtonsoftJsonConvention]
 [ApiExplorerSettings(GroupName = "UrbanDrainage")]
 public class EquipmentConstraintController : ControllerBase

@@ -172,7 +172,7 @@ namespace FendaVia.Influx.EquipmentConstraint
 
             // Within each extender the worksite field is applied first and the configuration field
             // second, so a configuration value can override the worksite one.
-            foreach (EquipmentConstraintExtender extender in extenders)
+            foreach (EquipmentConstraintExtender extender in extenders.Where(e => e.FieldName is not null))
             {
                 if (worksiteFields.TryGetValue(extender.FieldName, out CustomFieldDetails worksiteFieldDetail))
                 {

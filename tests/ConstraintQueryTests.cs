@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 using FendaVia.Em2s.TimeSeries;
 using FendaVia.Influx.Entities;
 using FendaVia.Influx.SpecializedRepositories;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -98,6 +100,24 @@ public class ConstraintQueryTests : IClassFixture<ShippedDataHost>
     }
 
     [Fact]
+    public async Task ConstraintEndpoints_FallUnderTheHostsSignInPolicy()
+    {
+        // A host that asks every caller to sign in, and answers 401 to one who has not.
+        using TestHost signInHost = new TestHost(builder =>
+            {
+                builder.Services.AddAuthentication("SignIn").AddCookie("SignIn", options => options.Events.OnRedirectToLogin = context =>
+                    {
+                        context.Response.StatusCode = 401;
+                        return Task.CompletedTask;
+                    });
+                builder.Services.AddAuthorization(options => options.FallbackPolicy = new AuthorizationPolicyBuilder().RequireAuthenticatedUser().Build());
+            });
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await signInHost.PostAsync("api/equipmentConstraints/get", new { entityId = Sector, timeContext = new { queryTime = TestHost.Now } })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await signInHost.PostAsync("api/equipmentConstraints/getequipmentconstraint", new { entityId = Group, startTime = TestHost.Now, endTime = TestHost.Now })).StatusCode);
+    }
+
+    [Fact]
     public void Mapper_LocalizesEachConstraintTypeAndRefusesAnUndefinedOne()
     {
         EquipmentConstraintClientMapper mapper = new EquipmentConstraintClientMapper();
@@ -172,10 +192,13 @@ public class ConstraintQueryTests : IClassFixture<ShippedDataHost>
         List<string> seen = new List<string>();
 
         SpecializedRepositories.EquipmentConstraint[] constraints = userHost.Get<IEquipmentConstraintManager>()
-            .Get(new EquipmentConstraintQuery(), new EquipmentConstraintExtender("Consigne", (value, constraint) => seen.Add($"{constraint.Id.ToString()[^1]}:{value}")))
+            .Get(
+                new EquipmentConstraintQuery(),
+                new EquipmentConstraintExtender(null!, (value, constraint) => seen.Add("no field")),
+                new EquipmentConstraintExtender("Consigne", (value, constraint) => seen.Add($"{constraint.Id.ToString()[^1]}:{value}")))
             .ToArray();
 
-        // The host's extender (Consigne gives the value) runs before the one passed to Get.
+        // The host's extender (Consigne gives the value) runs before the ones passed to Get; one without a field is skipped.
         Assert.Equal(new double?[] { 2, 1 }, constraints.Select(c => c.Value));
         Assert.Equal(new[] { "1:1", "1:2", "2:1" }, seen);
         Assert.Contains(userHost.Logs, log => log.Contains("ValveHalfOpen") && log.Contains("non matching constraint type"));

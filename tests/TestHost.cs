@@ -27,9 +27,19 @@ public class TestHost : IDisposable
     }
 
     public TestHost(params string[] args)
+        : this(_ => { }, args)
+    {
+    }
+
+    /// <summary>The host with <paramref name="configure"/> run on its builder, as the real host adds its own services.</summary>
+    public TestHost(Action<WebApplicationBuilder> configure, params string[] args)
     {
         this.App = ExampleHost.Build(args.Append("--urls=http://127.0.0.1:0").ToArray(),
-                                     builder => builder.Logging.AddProvider(new LogCapture(this.Logs)));
+                                     builder =>
+                                         {
+                                             builder.Logging.AddProvider(new LogCapture(this.Logs));
+                                             configure(builder);
+                                         });
         this.App.Start();
         this.Client = new HttpClient { BaseAddress = new Uri(this.App.Urls.First()) };
     }
