@@ -45,21 +45,21 @@ internal class EquipmentConstraintClientMapper
 
     private double GetConstraintValue(SpecializedRepositories.EquipmentConstraint equipmentConstraint)
     {
-        var valveClosedConstraintValue = equipmentConstraint.Value!.Value;
+        var constraintValue = equipmentConstraint.Value!.Value;
         if (equipmentConstraint.ConstraintType == ConstraintType.Valve_Open)
         {
-            valveClosedConstraintValue = Consts.ValveOpenedConstraintValue;
+            constraintValue = Consts.ValveOpenedConstraintValue;
         }
         if (equipmentConstraint.ConstraintType == ConstraintType.Valve_Close)
         {
-            valveClosedConstraintValue = Consts.ValveClosedConstraintValue;
+            constraintValue = Consts.ValveClosedConstraintValue;
         }
         if(equipmentConstraint.ConstraintType == ConstraintType.Pump_Stopped)
         {
-            valveClosedConstraintValue = Consts.ValveClosedConstraintValue;
+            constraintValue = Consts.PumpingStationStoppedConstraintValue;
         }
 
-        return valveClosedConstraintValue;
+        return constraintValue;
     }
 
     internal string ToLocalizedString(ConstraintType constraintType)
