@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 
 namespace FendaVia.Influx.EquipmentConstraint
 {
-    [DataContract(Namespace = "http://schemas.fendavia.com/influx/equipmentConstraint/1.0.0")]
+    [DataContract(Namespace = Consts.DataContractNamespace)]
     internal class GateEquipmentConstraint : EquipmentConstraintWithEntity
     {
         /// <summary>
@@ -90,7 +90,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         {
             // Exact comparison with no tolerance, so a reading such as 0.001 is already
             // INCONSISTENT.
-            if (sensorValue == 0)
+            if (sensorValue == Consts.ValveClosedConstraintValue)
             {
                 return ConsistencyStatus.CONSISTENT;
             }
@@ -102,7 +102,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         {
             // Exact match on 1 with no tolerance; the position tolerance is not applied to open or
             // closed constraints.
-            if (sensorValue == 1)
+            if (sensorValue == Consts.ValveOpenedConstraintValue)
             {
                 return ConsistencyStatus.CONSISTENT;
             }

@@ -20,7 +20,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         [DataMember]
         [ConfigurationPersistableAttribute]
         [LocalizableDisplayName(typeof(EquipmentConstraintResources), nameof(EquipmentConstraintResources.FlowToleranceThreshold))]
-        public double FlowToleranceThreshold { get; set; } = 0.001;
+        public double FlowToleranceThreshold { get; set; } = Consts.FlowToleranceThreshold;
 
         /// <summary>
         /// Gets or sets the position tolerance threshold.
@@ -28,7 +28,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         [DataMember]
         [ConfigurationPersistableAttribute]
         [LocalizableDisplayName(typeof(EquipmentConstraintResources), nameof(EquipmentConstraintResources.PositionToleranceThreshold))]
-        public double PositionToleranceThreshold { get; set; } = 0.01;
+        public double PositionToleranceThreshold { get; set; } = Consts.PositionToleranceThreshold;
 
         /// <summary>
         /// Gets or sets the level tolerance threshold.
@@ -36,7 +36,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         [DataMember]
         [ConfigurationPersistableAttribute]
         [LocalizableDisplayName(typeof(EquipmentConstraintResources), nameof(EquipmentConstraintResources.LevelToleranceThreshold))]
-        public double LevelToleranceThreshold { get; set; } = 0.01;
+        public double LevelToleranceThreshold { get; set; } = Consts.LevelToleranceThreshold;
 
         /// <summary>
         /// Out-of-range thresholds only add a warning, so a negative value is still saved and used.

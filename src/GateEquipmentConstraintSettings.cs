@@ -30,7 +30,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         [DataMember]
         [ConfigurationPersistableAttribute]
         [LocalizableDisplayName(typeof(EquipmentConstraintResources), nameof(EquipmentConstraintResources.FlowToleranceThreshold))]
-        public double FlowToleranceThreshold { get; set; } = 0.001;
+        public double FlowToleranceThreshold { get; set; } = Consts.FlowToleranceThreshold;
 
         /// <summary>
         /// Gets or sets the position tolerance threshold.
@@ -38,7 +38,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         [DataMember]
         [ConfigurationPersistableAttribute]
         [LocalizableDisplayName(typeof(EquipmentConstraintResources), nameof(EquipmentConstraintResources.PositionToleranceThreshold))]
-        public double PositionToleranceThreshold { get; set; } = 0.01;
+        public double PositionToleranceThreshold { get; set; } = Consts.PositionToleranceThreshold;
 
         /// <summary>
         /// Gets or sets the level tolerance threshold.
@@ -46,7 +46,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         [DataMember]
         [ConfigurationPersistableAttribute]
         [LocalizableDisplayName(typeof(EquipmentConstraintResources), nameof(EquipmentConstraintResources.LevelToleranceThreshold))]
-        public double LevelToleranceThreshold { get; set; } = 0.01;
+        public double LevelToleranceThreshold { get; set; } = Consts.LevelToleranceThreshold;
 
         /// <summary>
         /// Same rule as the global gate settings: a negative threshold adds a warning but does not

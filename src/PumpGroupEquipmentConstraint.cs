@@ -77,7 +77,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         private ConsistencyStatus CalculateConsistencyStatusPumpStopped(double? sensorValue)
         {
             // Exact zero flow is required; any residual flow counts as running.
-            if (sensorValue == 0)
+            if (sensorValue == Consts.PumpingStationStoppedConstraintValue)
             {
                 return ConsistencyStatus.CONSISTENT;
             }

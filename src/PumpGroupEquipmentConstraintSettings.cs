@@ -30,7 +30,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         [DataMember]
         [ConfigurationPersistableAttribute]
         [LocalizableDisplayName(typeof(EquipmentConstraintResources), nameof(EquipmentConstraintResources.FlowToleranceThreshold))]
-        public double FlowToleranceThreshold { get; set; } = 0.001;
+        public double FlowToleranceThreshold { get; set; } = Consts.FlowToleranceThreshold;
 
         /// <summary>
         /// Mirrors the global pump group check. A negative threshold only adds a warning.

@@ -76,7 +76,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         private ConsistencyStatus CalculateConsistencyStatusPumpStopped(double? sensorValue)
         {
             // Any nonzero flow, however small, is INCONSISTENT for a stopped constraint.
-            if (sensorValue == 0)
+            if (sensorValue == Consts.PumpingStationStoppedConstraintValue)
             {
                 return ConsistencyStatus.CONSISTENT;
             }

@@ -20,7 +20,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         [DataMember]
         [ConfigurationPersistableAttribute]
         [LocalizableDisplayName(typeof(EquipmentConstraintResources), nameof(EquipmentConstraintResources.FlowToleranceThreshold))]
-        public double FlowToleranceThreshold { get; set; } = 0.001;
+        public double FlowToleranceThreshold { get; set; } = Consts.FlowToleranceThreshold;
 
         /// <summary>
         /// Pumping station tolerance follows the pump group rule. A negative threshold warns but is

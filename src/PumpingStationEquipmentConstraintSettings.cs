@@ -30,7 +30,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         [DataMember]
         [ConfigurationPersistableAttribute]
         [LocalizableDisplayName(typeof(EquipmentConstraintResources), nameof(EquipmentConstraintResources.FlowToleranceThreshold))]
-        public double FlowToleranceThreshold { get; set; } = 0.001;
+        public double FlowToleranceThreshold { get; set; } = Consts.FlowToleranceThreshold;
 
         /// <summary>
         /// Only a warning is added. The per-station value is never rejected here.
