@@ -50,9 +50,7 @@ public class EquipmentConstraintController : ControllerBase
         var dbQuery = EquipmentConstraintApiQueryMapper.ToEquipmentConstraintDataQuery(query);
         dbQuery.EntityIds = descendants.Select(entity => entity.Id).ToList();
 
-        var clientEquipmentConstraint = GetEquipmentConstraintViewResults(dbQuery);
-
-        return Ok(clientEquipmentConstraint);
+        return Ok(GetEquipmentConstraintViewResults(dbQuery));
     }
 
     [HttpPost]
